@@ -48,7 +48,7 @@ namespace VALMEVO.Commands
                 refs = uidoc.Selection.PickObjects(ObjectType.Element, new DoorFilter(),
                     "valmeVo: select doors, then click Finish");
             }
-            catch (OperationCanceledException) { return new List<AB.FamilyInstance>(); }
+            catch (Autodesk.Revit.Exceptions.OperationCanceledException) { return new List<AB.FamilyInstance>(); }
             foreach (var r in refs)
             {
                 var fi = TopDoor(doc.GetElement(r));

@@ -65,7 +65,7 @@ namespace VALMEVO.UI
 
             new_name.TextChanged += (s, e) =>
                 new_hint.Visibility = string.IsNullOrEmpty(new_name.Text)
-                    ? Visibility.Visible : Visibility.Collapsed;
+                    ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
 
             FillList();
             var shared = new HashSet<string>(chosen.Select(d => (d.CurrentSet ?? "").Trim()));

@@ -189,7 +189,7 @@ namespace VALMEVO.UI
         }
 
         /// <summary>Checkbox list based selection.</summary>
-        public static List<string> SelectMany(Window owner, IList<string> items, string title, string buttonName)
+        public static List<string> SelectMany(Window owner, IList<string> items, string title, string buttonName = "Add")
         {
             var panel = new StackPanel();
 
