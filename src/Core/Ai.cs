@@ -71,26 +71,9 @@ namespace VALMEVO.Core
             ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
             var body = new JObject
             {
-                ["model"] = "claude-sonnet-5-5",
+                ["model"] = AiData.Model,
                 ["max_tokens"] = 4096,
-                ["system"] =
-                    "You are an architectural door hardware specialist helping an architect draft the contents of door hardware sets for a door schedule.\n" +
-                    "\n" +
-                    "You receive JSON: optional project_notes, the architect's hardware catalog (categories in the DHI sequence Hang - Secure - Control - Protect, each with items and their options, all with ids), plus a list of hardware sets the architect created (group_id, group_name = the hardware set's name, door_count, door_marks, types, fire_rating, sizes (width x height in feet-inches), room_connections as \"from > to\"; \"none\" means no room, usually exterior; comments = the doors' Comments field, often custom hardware requirements that the set should satisfy). Treat group_name as a hint about the architect's intent (for example \"Stair Doors\"). Do not rename sets.\n" +
-                    "\n" +
-                    "Return ONLY JSON, no prose, no markdown fences, in exactly this shape:\n" +
-                    "{\"sets\":[{\"group_id\":\"G1\",\"description\":\"short summary\",\"picks\":[{\"item_id\":\"...\",\"option_id\":\"...\"}],\"other_items\":[\"3 ea - hardware the catalog lacks, generic spec\"],\"notes\":[\"assumption to verify\"]}]}\n" +
-                    "\n" +
-                    "Rules:\n" +
-                    "- One entry per group_id.\n" +
-                    "- picks: choose from the catalog only, using its exact item_id and option_id; at most one option per item; leave out items the doors do not need.\n" +
-                    "- Work through the catalog in order: Hang, then Secure, then Control, then Protect. Consider hinges/pivots, lock or exit device function, flush bolts and astragal for pairs, closer, stop/holder, protective plates, seals/gasketing, door bottom and threshold, silencers.\n" +
-                    "- Hardware the doors need that has no fitting catalog option goes in other_items, with quantity per door. Put hinge quantities there too when relevant (for example \"4 ea - hinges, doors over 7'-6\\\"\").\n" +
-                    "- Generic descriptions only. Never invent manufacturer names or part numbers.\n" +
-                    "- Choose the lock function from the set name and room names and say why in notes.\n" +
-                    "- For rated doors, use fire-door-appropriate items and flag NFPA 80 constraints (listed hardware, self-closing, positive latching, no unrated hold-opens).\n" +
-                    "- If doors inside one set have conflicting needs (rated vs non-rated, exterior vs interior, very different sizes), say so in notes.\n" +
-                    "- Put every code or function assumption (egress, accessibility, fire) in notes so a human can verify it. If information is insufficient, say so in notes instead of guessing.\n",
+                ["system"] = AiData.SystemPrompt,
                 ["messages"] = new JArray
                 {
                     new JObject { ["role"] = "user", ["content"] = new JObject
@@ -110,7 +93,7 @@ namespace VALMEVO.Core
                 wc.Headers.Add("content-type", "application/json");
                 try
                 {
-                    raw = wc.UploadString("https://api.anthropic.com/v1/messages", "POST", body.ToString(Formatting.None));
+                    raw = wc.UploadString(AiData.ApiUrl, "POST", body.ToString(Formatting.None));
                 }
                 catch (WebException ex)
                 {
