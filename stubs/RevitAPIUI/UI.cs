@@ -100,9 +100,11 @@ namespace Autodesk.Revit.UI
     public abstract class ButtonData : RibbonItemData
     {
         protected ButtonData(string name, string text) : base(name) { Text = text; }
+        private object image, largeImage;   // held as object, so the class loads where WPF doesn't
+
         public string Text { get; set; }
-        public ImageSource Image { get; set; }
-        public ImageSource LargeImage { get; set; }
+        public ImageSource Image { get => (ImageSource)image; set => image = value; }
+        public ImageSource LargeImage { get => (ImageSource)largeImage; set => largeImage = value; }
     }
 
     public class PushButtonData : ButtonData
