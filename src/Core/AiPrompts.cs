@@ -5,10 +5,14 @@ namespace VALMEVO.Core
         // The model behind "Draft groups with AI".
         public const string Model = "claude-sonnet-5-5";
         // The Messages API; ANTHROPIC_BASE_URL, when set, points it at another server.
-        public static string ApiUrl =>
-            string.IsNullOrEmpty(System.Environment.GetEnvironmentVariable("ANTHROPIC_BASE_URL"))
-                ? "https://api.anthropic.com/v1/messages"
-                : System.Environment.GetEnvironmentVariable("ANTHROPIC_BASE_URL").TrimEnd('/') + "/v1/messages";
+        public static string ApiUrl
+        {
+            get
+            {
+                string baseUrl = System.Environment.GetEnvironmentVariable("ANTHROPIC_BASE_URL");
+                return string.IsNullOrEmpty(baseUrl) ? "https://api.anthropic.com/v1/messages" : baseUrl.TrimEnd('/') + "/v1/messages";
+            }
+        }
 
         // System prompt (kept in one place).
         public const string SystemPrompt =
