@@ -335,7 +335,6 @@ namespace VALMEVO.Tests
     {
         public readonly Queue<Registration> Answers = new Queue<Registration>();
         public readonly List<string> Asked = new List<string>();
-        public readonly List<string> Alerts = new List<string>();
 
         public Registration AskToRegister(string why, Registration last)
         {
@@ -344,6 +343,6 @@ namespace VALMEVO.Tests
         }
 
         public string AskForKey(string why) { Asked.Add(why); return null; }
-        public void Alert(string message) => Alerts.Add(message);
+        public void Alert(string message) { }
     }
 }
