@@ -335,7 +335,7 @@ namespace VALMEVO.Visualizer
             var slider = new StackPanel { Orientation = Orientation.Horizontal };
             slider.Children.Add(new TextBlock { Text = "Open", FontSize = 12, FontWeight = FontWeights.SemiBold, Foreground = Charcoal, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 6, 0) });
             var openSlider = new Slider { Minimum = 0, Maximum = 90, Value = openDeg, Width = 90, VerticalAlignment = VerticalAlignment.Center };
-            openSlider.ValueChanged += (s, e) => { openDeg = e.NewValue; Redraw(); };
+            openSlider.ValueChanged += (s, e) => { openDeg = e.NewValue; Redraw(false); };   // keep the slider being dragged
             slider.Children.Add(openSlider);
             toolbar.Children.Add(new Border
             {
@@ -354,7 +354,7 @@ namespace VALMEVO.Visualizer
             ShowCard(hovered);
         }
 
-        private void Redraw()
+        private void Redraw(bool withToolbar = true)
         {
             var d = Doors().FirstOrDefault(x => x.Width > 0 && x.Height > 0);
             bool pair = IsPair();
@@ -372,7 +372,7 @@ namespace VALMEVO.Visualizer
             sceneVisual.Content = scene.Root;
             UpdateCamera();
             BuildChips();
-            BuildToolbar();
+            if (withToolbar) BuildToolbar();
             BuildFlag();
         }
 
