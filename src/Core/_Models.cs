@@ -65,7 +65,7 @@ namespace VALMEVO.Core
         public string Uid = "", Mark = "", Family = "", TypeName = "", Phase = "", Level = "";
         public double? LevelElevation;   // the level's elevation (ft); null if the door had no level
         public string FireRating = "";
-        public double Width, Height;      // in feet
+        public double Width, Height;      // in inches
         public bool HasParam;
         public string CommentsRaw = "", Comments = "", FromRoom = "", ToRoom = "";
         public string CurrentSet = "";    // "O27 S1", or ""
