@@ -28,7 +28,7 @@ namespace VALMEVO.UI
     /// sets, a one-at-a-time editor with a pick-by-pick hardware list and validation checks, and
     /// 3D/plan previews.
     /// 
-    /// The static layout comes from ui/DoorHardwareWindow.xaml via InitializeComponent(); set cards,
+    /// The static layout comes from UI/DoorHardwareWindow.xaml via InitializeComponent(); set cards,
     /// check rows and the hardware picker rows are built in code.
     /// </summary>
     public partial class DoorHardwareWindow : Window
