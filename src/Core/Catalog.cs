@@ -57,7 +57,7 @@ namespace VALMEVO.Core
             ("Control", null, "Closer", "Closer-holder (fire alarm release)"),
         };
 
-        internal static bool ga(string a, string b) =>
+        internal static bool SameName(string a, string b) =>
             string.Equals(a?.Trim(), b, StringComparison.OrdinalIgnoreCase);
 
         public static HardwareCatalog Load()
@@ -106,16 +106,16 @@ namespace VALMEVO.Core
                 changed = true;
 
                 var have = AllItems(cat).Select(x => x.item)
-                    .FirstOrDefault(x => ga(x.Name, item));
+                    .FirstOrDefault(x => SameName(x.Name, item));
                 if (have == null && after != null)
                 {
-                    var c = cat.Categories.FirstOrDefault(x => ga(x.Name, category));
+                    var c = cat.Categories.FirstOrDefault(x => SameName(x.Name, category));
                     if (c == null) continue;
                     have = new CatalogItem { Id = NewId(), Name = item, Options = new List<CatalogOption>() };
-                    int at = c.Items.FindIndex(x => ga(x.Name, after));
+                    int at = c.Items.FindIndex(x => SameName(x.Name, after));
                     c.Items.Insert(at < 0 ? c.Items.Count : at + 1, have);
                 }
-                if (have != null && !have.Options.Any(o => ga(o.Name, option)))
+                if (have != null && !have.Options.Any(o => SameName(o.Name, option)))
                     have.Options.Add(new CatalogOption { Id = NewId(), Name = option });
             }
             if (changed) cat.Extra["added_options"] = new JArray(added);
