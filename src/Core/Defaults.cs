@@ -4,19 +4,19 @@ using Newtonsoft.Json.Linq;
 
 namespace VALMEVO.Core
 {
-    /// <summary>A starter hardware set: each role pinned to a catalog item.</summary>
+    /// <summary>A starter hardware set: each pick a catalog category, item and option.</summary>
     public class DefaultSet
     {
         public readonly string Name, Desc, Stop;
-        public readonly (string Role, string Category, string Value)[] Picks;
+        public readonly (string Category, string Item, string Option)[] Picks;
         public readonly string[] Notes;
-        public DefaultSet(string name, string desc, (string Role, string Category, string Value)[] picks, string[] notes, string stop)
+        public DefaultSet(string name, string desc, (string Category, string Item, string Option)[] picks, string[] notes, string stop)
         {
             Name = name; Desc = desc; Picks = picks; Notes = notes; Stop = stop;
         }
     }
 
-    /// <summary>Starter hardware sets shipped with valmeVo: every (role, category, value) is resolved
+    /// <summary>Starter hardware sets shipped with valmeVo: every (category, item, option) is resolved
     /// against the catalog.</summary>
     public static class Defaults
     {
@@ -27,15 +27,15 @@ namespace VALMEVO.Core
         public static Dictionary<string, string> Resolve(HardwareCatalog cat, DefaultSet d, ref bool changed)
         {
             var picks = new Dictionary<string, string>();
-            foreach (var (role, cat2, value) in d.Picks)
+            foreach (var (category, item, option) in d.Picks)
             {
-                var (ck, vs) = Catalog.Ensure(cat, role, cat2, value, ref changed);
-                picks[ck] = vs;
+                var (itemId, optionId) = Catalog.Ensure(cat, category, item, option, ref changed);
+                picks[itemId] = optionId;
             }
             if (!string.IsNullOrEmpty(d.Stop))
             {
-                var (ck, vs) = Catalog.Ensure(cat, "Control", "Stop / holder", d.Stop, ref changed);
-                picks[ck] = vs;
+                var (itemId, optionId) = Catalog.Ensure(cat, "Control", "Stop / holder", d.Stop, ref changed);
+                picks[itemId] = optionId;
             }
             return picks;
         }
@@ -49,7 +49,7 @@ namespace VALMEVO.Core
         /// <summary>The starter-set names, in library form (prefixed).</summary>
         public static List<string> Names() => Sets.Select(d => Prefix + d.Name).ToList();
 
-        /// <summary>The starter sets resolved for a library entry: (name, {category: value}, description)
+        /// <summary>The starter sets resolved for a library entry: (name, {item id: option id}, description)
         /// for each (or just the named ones).</summary>
         public static List<(string Name, Dictionary<string, string> Picks, string Text)> Build(
             HardwareCatalog cat, ICollection<string> wanted = null)

@@ -12,7 +12,7 @@ namespace VALMEVO.Core
     {
         [JsonProperty("name")] public string Name = "";
         [JsonProperty("number")] public string Number = "";
-        [JsonProperty("picks")] public List<string[]> Picks = new List<string[]>();  // {ClassName, ItemName, OptionKey}
+        [JsonProperty("picks")] public List<string[]> Picks = new List<string[]>();  // {category name, item name, option name}
         [JsonProperty("text")] public string Text = "";
         [JsonProperty("operation")] public string Operation = "";
 
@@ -32,11 +32,11 @@ namespace VALMEVO.Core
                 Name = s.Name ?? "", Number = s.Number ?? "",
                 Text = s.Text ?? "", Operation = s.Operation ?? ""
             };
-            foreach (var (cls, it) in Catalog.AllItems(cat))
+            foreach (var (category, it) in Catalog.AllItems(cat))
             {
                 string opt = Catalog.Picked(it, s.Picks);
                 if (!string.IsNullOrEmpty(opt))
-                    p.Picks.Add(new[] { cls.Name, it.Name, opt });
+                    p.Picks.Add(new[] { category.Name, it.Name, opt });
             }
             return p;
         }
@@ -85,8 +85,8 @@ namespace VALMEVO.Core
             var res = new Dictionary<string, string>();
             foreach (var p in e.Picks)
             {
-                var (cls, item) = Catalog.Ensure(cat, p[0], p[1], p[2], ref changed);
-                res[cls] = item;   // one item per class
+                var (itemId, optionId) = Catalog.Ensure(cat, p[0], p[1], p[2], ref changed);
+                res[itemId] = optionId;   // one option per item
             }
             return res;
         }
