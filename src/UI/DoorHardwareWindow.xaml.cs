@@ -600,7 +600,7 @@ namespace VALMEVO.UI
 
         private void on_editor_key(object sender, KeyEventArgs e)
         {
-            if (e.Key == Key.Return || e.Key == Key.Return) { e.Handled = true; set_list.Focus(); }
+            if (e.Key == Key.Return) { e.Handled = true; set_list.Focus(); }
         }
 
         private void on_operation_changed(object sender, TextChangedEventArgs e)
@@ -1101,7 +1101,7 @@ namespace VALMEVO.UI
         {
             TextBox tb = CommentBox(e);
             if (tb == null) return;
-            if (e.Key == Key.Return || e.Key == Key.Return) { e.Handled = true; door_list.Focus(); }
+            if (e.Key == Key.Return) { e.Handled = true; door_list.Focus(); }
             else if (e.Key == Key.Escape)
             {
                 e.Handled = true;
