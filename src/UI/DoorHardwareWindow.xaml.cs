@@ -442,7 +442,7 @@ namespace VALMEVO.UI
                 int c = CompareLevels(a.LevelElevation, LevelName(a), b.LevelElevation, LevelName(b));
                 return c != 0 ? c : Order(a.Uid).CompareTo(Order(b.Uid));
             });
-            var counts = vis.GroupBy(new Func<Door, string>(LevelName)).ToDictionary(g => g.Key, g => g.Count());
+            var counts = vis.GroupBy(LevelName).ToDictionary(g => g.Key, g => g.Count());
             bool multi = counts.Count > 1;
             var header = (ControlTemplate)door_list.Resources["level_header"];
             busy = true;
@@ -787,21 +787,21 @@ namespace VALMEVO.UI
                 bool showAll = showUnused || picks.Count == 0;
                 int hiddenN = 0;
                 bool firstVisible = true;
-                foreach (CatalogCategory cat in this.cat.Categories)
+                foreach (CatalogCategory category in cat.Categories)
                 {
                     var items = new List<CatalogItem>();
-                    foreach (CatalogItem it in cat.Items)
+                    foreach (CatalogItem it in category.Items)
                     {
                         if (showAll || picks.ContainsKey(it.Id)) items.Add(it);
                         else hiddenN++;
                     }
                     if (items.Count == 0) continue;
-                    picker_panel.Children.Add(CategoryHeader(cat, firstVisible));
+                    picker_panel.Children.Add(CategoryHeader(category, firstVisible));
                     firstVisible = false;
                     foreach (CatalogItem it in items)
                     {
                         string picked;
-                        picker_panel.Children.Add(ItemRow(cat, it, picks.TryGetValue(it.Id, out picked) ? picked : null));
+                        picker_panel.Children.Add(ItemRow(category, it, picks.TryGetValue(it.Id, out picked) ? picked : null));
                     }
                 }
                 if (picks.Count > 0 && (hiddenN > 0 || showUnused))
@@ -972,7 +972,7 @@ namespace VALMEVO.UI
             Add("Move item up", idx > 0, () => MoveItem(c, it, -1));
             Add("Move item down", idx < c.Items.Count - 1, () => MoveItem(c, it, 1));
             Add("Delete item", true, () => DeleteItem(c, it));
-            m.PlacementTarget = (UIElement)btn;
+            m.PlacementTarget = btn;
             m.IsOpen = true;
         }
 
@@ -1037,8 +1037,8 @@ namespace VALMEVO.UI
 
         private void RenameItem(CatalogItem it)
         {
-            CatalogCategory cat = Catalog.FindItem(this.cat, it.Id).Item1;
-            string name = AskName("Rename item:", "Rename item", it.Name, cat.Items.Select(i => i.Name));
+            CatalogCategory category = Catalog.FindItem(cat, it.Id).category;
+            string name = AskName("Rename item:", "Rename item", it.Name, category.Items.Select(i => i.Name));
             if (name == null || name == it.Name) return;
             string old = it.Name;
             it.Name = name;
@@ -1047,7 +1047,7 @@ namespace VALMEVO.UI
 
         private void EditItemInfo(CatalogItem it)
         {
-            string builtIn = HwInfo.ItemInfo(new CatalogItem { Name = it.Name }).Item1;
+            string builtIn = HwInfo.ItemInfo(new CatalogItem { Name = it.Name }).info;
             string current = string.IsNullOrEmpty(it.Info) ? builtIn : it.Info;
             string s = Dialogs.AskString(this, "What is '" + it.Name + "'? (leave blank for the built-in text)", "Edit description", current);
             if (s == null) return;
@@ -1150,8 +1150,8 @@ namespace VALMEVO.UI
                 ComboBoxItem guess = null;
                 foreach (var opt in opts)
                 {
-                    string optName = opt.Item1;
-                    var ci = new ComboBoxItem { Content = optName + "  (" + Units.FtIn(opt.Item2) + ")", Tag = optName };
+                    string optName = opt.Name;
+                    var ci = new ComboBoxItem { Content = optName + "  (" + Units.FtIn(opt.Inches) + ")", Tag = optName };
                     box.Items.Add(ci);
                     if (optName == pair.Cur || (guess == null && optName.ToLowerInvariant().Contains(pair.Key))) guess = ci;
                 }
@@ -1356,7 +1356,7 @@ namespace VALMEVO.UI
                 fromFirm.Click += (a, b) => OnAddFirmSets();
                 m.Items.Add(fromFirm);
             }
-            m.PlacementTarget = (UIElement)add_menu_btn;
+            m.PlacementTarget = add_menu_btn;
             m.Placement = PlacementMode.Top;
             m.IsOpen = true;
         }
@@ -1391,7 +1391,7 @@ namespace VALMEVO.UI
         private void on_export_docx(object sender, RoutedEventArgs e)
         {
             SyncPane();
-            var pairs = new List<ValueTuple<HardwareSet, IList<DoorData>>>();
+            var pairs = new List<(HardwareSet, IList<DoorData>)>();
             foreach (HardwareSet s in hwSets)
             {
                 List<Door> grp = GroupDoors(s);
@@ -1400,7 +1400,7 @@ namespace VALMEVO.UI
                 if ((s.Operation ?? "").Trim().Length == 0)   // draft an operation statement from the hardware
                     set = new HardwareSet { Name = s.Name, Number = s.Number, Uids = s.Uids, Picks = s.Picks,
                         Text = s.Text, Ignored = s.Ignored, Operation = Operation.Suggest(cat, s.Picks) };
-                pairs.Add(ValueTuple.Create(set, (IList<DoorData>)grp.Cast<DoorData>().ToList()));
+                pairs.Add((set, grp.Cast<DoorData>().ToList()));
             }
             if (pairs.Count == 0) { Dialogs.Alert(this, "No hardware set has doors yet."); return; }
             string path = Dialogs.SaveFile(this, "docx", SafeTitle() + " - Door Hardware Schedule");
@@ -1623,7 +1623,7 @@ namespace VALMEVO.UI
         {
             SyncPane();
             if (hwParam == null) { Dialogs.Alert(this, "Pick a parameter under 'Writes to' first."); return; }
-            (List<ValueTuple<Door, string>> assign, List<ValueTuple<Door, string>> clear) = PendingChanges();
+            var (assign, clear) = PendingChanges();
             if (assign.Count == 0 && clear.Count == 0) { Dialogs.Alert(this, "The model already matches your hardware sets."); return; }
             string verb = "Write set numbers to '" + hwParam + "' on " + assign.Count + " doors";
             if (clear.Count > 0) verb += " and clear it on " + clear.Count + " doors removed from sets";
