@@ -8,22 +8,22 @@ using VALMEVO.UI;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using AB = Autodesk.Revit.DB;
+using DB = Autodesk.Revit.DB;
 
 namespace VALMEVO.Commands
 {
     [Transaction(TransactionMode.Manual)]
     public class AddToSetCommand : IExternalCommand
     {
-        private static readonly AB.ElementId DoorsCategory = new AB.ElementId(AB.BuiltInCategory.OST_Doors);
+        private static readonly DB.ElementId DoorsCategory = new DB.ElementId(DB.BuiltInCategory.OST_Doors);
 
         // Owning (groupable) door of the picked/selected element, or null.
-        private static AB.FamilyInstance TopDoor(AB.Element el)
+        private static DB.FamilyInstance TopDoor(DB.Element el)
         {
-            if (!(el is AB.FamilyInstance fi)) return null;
+            if (!(el is DB.FamilyInstance fi)) return null;
             try
             {
-                while (fi.SuperComponent is AB.FamilyInstance up) fi = up;
+                while (fi.SuperComponent is DB.FamilyInstance up) fi = up;
             }
             catch (Exception) { }
             try { return fi.Category != null && fi.Category.Id == DoorsCategory ? fi : null; }
@@ -32,23 +32,23 @@ namespace VALMEVO.Commands
 
         // Doors to act on: current selection filtered to doors when there is one, else
         // prompt for a pick with a Finish option.
-        private static List<AB.FamilyInstance> SelectedDoors(UIDocument uidoc)
+        private static List<DB.FamilyInstance> SelectedDoors(UIDocument uidoc)
         {
             var doc = uidoc.Document;
-            var byUid = new Dictionary<string, AB.FamilyInstance>();
+            var byUid = new Dictionary<string, DB.FamilyInstance>();
             foreach (var id in uidoc.Selection.GetElementIds())
             {
                 var fi = TopDoor(doc.GetElement(id));
                 if (fi != null) byUid[fi.UniqueId] = fi;
             }
             if (byUid.Count > 0) return byUid.Values.ToList();
-            IList<AB.Reference> refs;
+            IList<DB.Reference> refs;
             try
             {
                 refs = uidoc.Selection.PickObjects(ObjectType.Element, new DoorFilter(),
                     "valmeVo: select doors, then click Finish");
             }
-            catch (Autodesk.Revit.Exceptions.OperationCanceledException) { return new List<AB.FamilyInstance>(); }
+            catch (Autodesk.Revit.Exceptions.OperationCanceledException) { return new List<DB.FamilyInstance>(); }
             foreach (var r in refs)
             {
                 var fi = TopDoor(doc.GetElement(r));
@@ -59,8 +59,8 @@ namespace VALMEVO.Commands
 
         private class DoorFilter : ISelectionFilter
         {
-            public bool AllowElement(AB.Element el) { return TopDoor(el) != null; }
-            public bool AllowReference(AB.Reference r, AB.XYZ p) { return false; }
+            public bool AllowElement(DB.Element el) { return TopDoor(el) != null; }
+            public bool AllowReference(DB.Reference r, DB.XYZ p) { return false; }
         }
 
         public Result Execute(ExternalCommandData data, ref string message, Autodesk.Revit.DB.ElementSet elements)
@@ -82,7 +82,7 @@ namespace VALMEVO.Commands
                 var doors = SelectedDoors(uidoc);
                 if (doors.Count == 0) return Result.Cancelled;
                 string param = Doors.PickDefault(Doors.TextParams(doc), Storage.SavedParam(doc.Title));
-                var allDoors = Doors.Collect(doc, param).Item1;
+                var allDoors = Doors.Collect(doc, param).Doors;
                 var byUid = allDoors.GroupBy(d => d.Uid).ToDictionary(g => g.Key, g => g.First());
                 var arr = doors.Where(e => byUid.ContainsKey(e.UniqueId)).Select(e => byUid[e.UniqueId]).ToList();
                 if (arr.Count == 0)
@@ -108,7 +108,7 @@ namespace VALMEVO.Commands
                 {
                     // Only doors NOT already in the set - on reruns there is nothing to write.
                     var pending = arr.Where(d => (d.CurrentSet ?? "") != value).Select(d => (d, value)).ToList();
-                    if (pending.Count > 0) changed = Doors.Assign(doc, pending, param).Item2;
+                    if (pending.Count > 0) changed = Doors.Assign(doc, pending, param).Skipped;
                     msg += $"; written to '{param}'";
                 }
                 else
