@@ -30,9 +30,9 @@ namespace VALMEVO.Visualizer
         {
             string it = (item ?? "").Trim().ToLowerInvariant();
             var reasons = new List<Reason>();
-            var doors_ = doors ?? new List<DoorData>();
-            var rated = doors_.Where(Checks.IsRated).ToList();
-            bool wide = doors_.Any(d => d.Width >= 60);
+            doors = doors ?? new List<DoorData>();
+            var rated = doors.Where(Checks.IsRated).ToList();
+            bool wide = doors.Any(d => d.Width >= Checks.PairMinIn);
 
             string Get(string key) => picks != null && picks.TryGetValue(key, out var v) ? v : "";
 

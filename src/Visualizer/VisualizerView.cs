@@ -47,7 +47,7 @@ namespace VALMEVO.Visualizer
         private readonly Canvas overlay = new Canvas { IsHitTestVisible = false };
         private readonly Border tag = new Border
         {
-            Background = B("#434142"), CornerRadius = new CornerRadius(6),
+            Background = Charcoal, CornerRadius = new CornerRadius(6),
             Padding = new Thickness(9, 4, 9, 4), Visibility = Visibility.Collapsed
         };
         private readonly TextBlock tagText = new TextBlock { Foreground = Brushes.White, FontWeight = FontWeights.SemiBold, FontSize = 12 };
@@ -69,7 +69,7 @@ namespace VALMEVO.Visualizer
             new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(90) };
         private readonly Border notice = new Border
         {
-            Visibility = Visibility.Collapsed, Background = B("#434142"), CornerRadius = new CornerRadius(8),
+            Visibility = Visibility.Collapsed, Background = Charcoal, CornerRadius = new CornerRadius(8),
             Padding = new Thickness(12, 8, 12, 8), Margin = new Thickness(8), MaxWidth = 520,
             HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Bottom,
             IsHitTestVisible = false
@@ -101,7 +101,7 @@ namespace VALMEVO.Visualizer
             set = s;
             doors = setDoors != null ? setDoors.ToList() : new List<DoorData>();
             picks = s != null ? Catalog.PickedNames(cat, s.Picks) : new Dictionary<string, string>();
-            if (hovered != null && !picks.ContainsKey(hovered) && FindItem(hovered).Item1 == null) hovered = null;
+            if (hovered != null && !picks.ContainsKey(hovered) && FindItem(hovered).Item == null) hovered = null;
             Redraw();
             ShowCard(hovered);
         }
@@ -299,7 +299,7 @@ namespace VALMEVO.Visualizer
         private bool IsPair()
         {
             if (pairOverride.HasValue) return pairOverride.Value;
-            if (doors.Count > 0) return doors.Count(d => d.Width >= 60) * 2 >= doors.Count; // a few singles shouldn't blur a big pair group
+            if (doors.Count > 0) return doors.Count(d => d.Width >= Checks.PairMinIn) * 2 >= doors.Count; // a few singles shouldn't blur a big pair group
             return false;
         }
 
@@ -361,7 +361,7 @@ namespace VALMEVO.Visualizer
             var cfg = new DoorConfig
             {
                 Pair = pair,
-                LeafWidth = d != null && doors.Count > 0 ? (d.Width >= 60 ? d.Width / 2 : d.Width) : 36,
+                LeafWidth = d != null && doors.Count > 0 ? (d.Width >= Checks.PairMinIn ? d.Width / 2 : d.Width) : 36,
                 Height = d != null && doors.Count > 0 ? d.Height : 84,
                 OpenDegrees = openDeg,
                 Picks = new Dictionary<string, string>(picks)
@@ -438,37 +438,37 @@ namespace VALMEVO.Visualizer
         /// <summary>Notes about the view itself: a mixed set, or pairs seen as singles. Shown only on the flag.</summary>
         private List<string> ViewNotes()
         {
-            var noteS = new List<string>();
-            if (doors.Count == 0) return noteS;
-            int pairN = doors.Count(d => d.Width >= 60), singleN = doors.Count - pairN;
+            var notes = new List<string>();
+            if (doors.Count == 0) return notes;
+            int pairN = doors.Count(d => d.Width >= Checks.PairMinIn), singleN = doors.Count - pairN;
             if (pairN > 0 && singleN > 0)
-                noteS.Add("This set has " + Plural(singleN, "single") + " and " + Plural(pairN, "pair")
+                notes.Add("This set has " + Plural(singleN, "single") + " and " + Plural(pairN, "pair")
                     + ". Pair-only hardware (flush bolts, coordinator, astragal) only applies to the pairs; consider separate sets.");
             else if (pairOverride != null && pairOverride.Value != pairN > 0)
-                noteS.Add(pairOverride.Value
+                notes.Add(pairOverride.Value
                     ? "Viewing as a pair, but " + (singleN == 1 ? "this set's door is a single" : "all " + singleN + " doors in this set are singles")
                         + ". The set is for singles; pair-only hardware won't apply to them."
                     : "Viewing as a single, but " + (pairN == 1 ? "this set's door is a pair" : "all " + pairN + " doors in this set are pairs")
                         + ". The set is for pairs; it still needs a way to hold the inactive leaf.");
-            return noteS;
+            return notes;
         }
 
         private void BuildFlag()
         {
             var found = Conflicts.Find(picks, IsPair());
-            var noteS = ViewNotes();
-            if (found.Count == 0 && noteS.Count == 0) { flag.Visibility = Visibility.Collapsed; return; }
+            var notes = ViewNotes();
+            if (found.Count == 0 && notes.Count == 0) { flag.Visibility = Visibility.Collapsed; return; }
             bool blocked = found.Any(c => !c.Soft);
             flag.Background = blocked ? B("#FDECEA") : B("#FFF6E3");
             flag.BorderBrush = blocked ? B("#F3C4BE") : B("#F0D9A6");
             var panel = new StackPanel();
             var head = new TextBlock { FontSize = 12, FontWeight = FontWeights.Bold, Foreground = blocked ? B("#B42318") : B("#7A4A0B") };
-            int total = found.Count + noteS.Count;
+            int total = found.Count + notes.Count;
             head.Inlines.Add(new Run("⚠  " + (total == 1 ? "1 thing to check" : total + " things to check")));
             head.Inlines.Add(new Run(flagOpen ? "   ▴" : "   ▾") { Foreground = Muted });
             panel.Children.Add(head);
             if (flagOpen)
-                foreach (var n in noteS)
+                foreach (var n in notes)
                 {
                     var t = new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 11.5, Margin = new Thickness(0, 5, 0, 0), Foreground = B("#3A3A3A") };
                     t.Inlines.Add(new Run("Single / pair: ") { FontWeight = FontWeights.SemiBold, Foreground = B("#7A4A0B") });
@@ -642,13 +642,13 @@ namespace VALMEVO.Visualizer
             }
 
             string info;
-            Dictionary<string, (string Info, string Make)> optionMeta;
-            if (item == null) { info = ""; optionMeta = new Dictionary<string, (string Info, string Make)>(); }
+            Dictionary<string, (string Info, string Example)> optionMeta;
+            if (item == null) { info = ""; optionMeta = new Dictionary<string, (string Info, string Example)>(); }
             else
             {
                 var extra = HwInfo.ItemInfo(item);
-                info = extra.Item1;
-                optionMeta = extra.Item2;
+                info = extra.info;
+                optionMeta = extra.opts;
             }
             if (!string.IsNullOrEmpty(info))
                 cardPanel.Children.Add(Section("WHAT IT IS", T(info, 12.5, null, top: 3)));
@@ -693,8 +693,8 @@ namespace VALMEVO.Visualizer
                             { Foreground = B("#9A5B00"), FontWeight = FontWeights.SemiBold });
                     if (!string.IsNullOrEmpty(meta.Info))
                         line.Inlines.Add(new Run(" - " + meta.Info) { Foreground = B("#3A3A3A") });
-                    if (!string.IsNullOrEmpty(meta.Make))
-                        line.Inlines.Add(new Run("  e.g. " + meta.Make) { Foreground = B("#6B6B6B"), FontStyle = FontStyles.Italic });
+                    if (!string.IsNullOrEmpty(meta.Example))
+                        line.Inlines.Add(new Run("  e.g. " + meta.Example) { Foreground = Muted, FontStyle = FontStyles.Italic });
                     row.Child = line;
                     if (!chosenOpt && set != null && PickRequested != null)
                     {
@@ -702,8 +702,7 @@ namespace VALMEVO.Visualizer
                         row.MouseEnter += (s, e) => row.Background = B("#F6F6F4");
                         row.MouseLeave += (s, e) => row.Background = Brushes.Transparent;
                         row.ToolTip = "Click to use this in the set";
-                        var opt2 = opt;
-                        row.MouseLeftButtonUp += (s, e) => PickRequested?.Invoke(item, opt2);
+                        row.MouseLeftButtonUp += (s, e) => PickRequested?.Invoke(item, opt);
                     }
                     options.Children.Add(row);
                 }
