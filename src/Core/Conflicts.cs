@@ -19,7 +19,7 @@ namespace VALMEVO.Core
 
         /// <summary>Two picks that can't be on the same door. Each is (item, rule on its
         /// option, other item, rule on its option, text).</summary>
-        private static readonly (string item, Func<string, bool> opt, string other, Func<string, bool> oo, string text)[] Excludes =
+        private static readonly (string item, Func<string, bool> opt, string other, Func<string, bool> otherOpt, string text)[] Excludes =
         {
             ("push / pull", Any, "exit device", Any,
                 "An exit device is the push side of the door and its trim is the pull side, " +
@@ -144,7 +144,7 @@ namespace VALMEVO.Core
         {
             var r = new List<Conflict>();
             foreach (var e in Excludes)
-                if (Picked(picks, e.item, e.opt) && Picked(picks, e.other, e.oo))
+                if (Picked(picks, e.item, e.opt) && Picked(picks, e.other, e.otherOpt))
                     r.Add(new Conflict { Item = e.item, Other = e.other, Text = e.text });
             foreach (var c in Requires)
                 if (Picked(picks, c.item, c.opt) && !c.ok(picks))
@@ -211,13 +211,13 @@ namespace VALMEVO.Core
         {
             var removed = new List<(string item, string reason)>();
             if (!picks.ContainsKey(item)) return removed;
-            var exemptQueue = new HashSet<string>(Requires
+            var exempt = new HashSet<string>(Requires
                 .Where(r => Picked(picks, r.item, r.opt) && !r.ok(picks)).Select(r => r.item));
 
             // The other side of a pair is removed, not the item that was just picked.
             foreach (var e in Excludes)
             {
-                if (!Picked(picks, e.item, e.opt) || !Picked(picks, e.other, e.oo)) continue;
+                if (!Picked(picks, e.item, e.opt) || !Picked(picks, e.other, e.otherOpt)) continue;
                 var victim = e.item == item ? e.other : e.other == item ? e.item : null;
                 if (victim != null && picks.Remove(victim)) removed.Add((victim, e.text));
             }
@@ -227,7 +227,7 @@ namespace VALMEVO.Core
             {
                 changed = false;
                 foreach (var r in Requires)
-                    if (r.item != item && !exemptQueue.Contains(r.item) && Picked(picks, r.item, r.opt) && !r.ok(picks))
+                    if (r.item != item && !exempt.Contains(r.item) && Picked(picks, r.item, r.opt) && !r.ok(picks))
                     {
                         picks.Remove(r.item);
                         removed.Add((r.item, r.text));
