@@ -10,7 +10,7 @@ namespace VALMEVO.Core
         {
             string whole = (item.Name ?? "").Trim().ToLowerInvariant();
             if (!HwInfoData.Info.TryGetValue(whole, out var d)) d = ("", NoOptions);
-            return (!string.IsNullOrEmpty(item.Info) ? item.Info : d.Item1, d.Item2);
+            return (!string.IsNullOrEmpty(item.Info) ? item.Info : d.hint, d.rows);
         }
         static readonly Dictionary<string, (string body, string tip)> NoOptions = new Dictionary<string, (string, string)>();
     }

@@ -178,7 +178,7 @@ namespace VALMEVO.Revit
             catch (Exception) { }
         }
 
-        public string Render(Door door, PlanCandidate plan, bool force = false, int sizeFt = 30)
+        public string Render(Door door, PlanCandidate plan, bool force = false, int sizeFt = DefaultSizeFt)
         {
             string key = door.Uid + "|" + plan.Uid + "|" + sizeFt;
             if (!force && cache.TryGetValue(key, out var cached) && File.Exists(cached)) return cached;
