@@ -106,7 +106,7 @@ namespace VALMEVO.Core
             if (string.IsNullOrEmpty(path)) return new List<string>();
             if (File.Exists(path)) return new List<string> { path };
             if (Directory.Exists(path))
-                return Directory.GetFiles(path).Where(f => f.EndsWith(".drvtsets", StringComparison.OrdinalIgnoreCase))
+                return Directory.GetFiles(path).Where(f => f.EndsWith("." + Ext, StringComparison.OrdinalIgnoreCase))
                        .OrderBy(f => f, StringComparer.Ordinal).ToList();
             return new List<string>();
         }

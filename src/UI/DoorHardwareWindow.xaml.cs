@@ -1503,7 +1503,7 @@ namespace VALMEVO.UI
         /// <summary>Hardware sets out of any .drvtsets file.</summary>
         private void OnImportSets()
         {
-            string path = Dialogs.PickFile(this, "drvtsets", "Import valmeVo hardware sets");
+            string path = Dialogs.PickFile(this, Library.Ext, "Import valmeVo hardware sets");
             if (path == null) return;
             List<PortableSet> entries;
             try { entries = Library.Read(path); }
@@ -1530,7 +1530,7 @@ namespace VALMEVO.UI
                 if (pick == null) return;
                 chosen = pick.Select(p => byLabel[p]).ToList();
             }
-            string path = Dialogs.SaveFile(this, "drvtsets", SafeTitle() + " - Hardware Sets", toFirm ? Storage.FirmLibrary() : "");
+            string path = Dialogs.SaveFile(this, Library.Ext, SafeTitle() + " - Hardware Sets", toFirm ? Storage.FirmLibrary() : "");
             if (path == null) return;
             try { Library.Write(path, cat, chosen, doc.Title ?? ""); }
             catch (Exception e) { Dialogs.Alert(this, "Export failed:\n" + e.Message + "\n\nIf this is a shared folder, check that you can write to it.", "valmeVo - Export sets"); return; }
@@ -1547,7 +1547,7 @@ namespace VALMEVO.UI
             string path;
             if (pick.StartsWith("Stop")) path = "";
             else if (pick.StartsWith("Choose folder")) path = Dialogs.PickFolder(this, "Firm library folder");
-            else path = Dialogs.PickFile(this, "drvtsets", "Firm library file");
+            else path = Dialogs.PickFile(this, Library.Ext, "Firm library file");
             if (path == null) return;
             Storage.SaveFirmLibrary(path);
             if (path.Length == 0) { UpdateStatus("Firm library turned off."); return; }
