@@ -2,7 +2,7 @@ namespace VALMEVO.Core
 {
     static class AiData
     {
-        // The model behind "Draft groups with AI".
+        // The model behind "Suggest with AI".
         public const string Model = "claude-sonnet-5-5";
         // The Messages API; ANTHROPIC_BASE_URL, when set, points it at another server.
         public static string ApiUrl

@@ -8,7 +8,7 @@ using Newtonsoft.Json.Linq;
 
 namespace VALMEVO.Core
 {
-    // Persistent library state in %APPDATA%\dRVT: saved hardware sets per model, a shared
+    // Persistent library state in %APPDATA%\valmeVo: saved hardware sets per model, a shared
     // library of hardware sets (name -> text/picks), the hardware catalog, and settings.
     public static class Storage
     {
@@ -214,7 +214,7 @@ namespace VALMEVO.Core
             JsonFile.Write(SettingsPath, settings);
         }
 
-        // The firm catalog/library xlsx last picked (own Save as / Load from under Import).
+        // The firm library last picked: a folder of .drvtsets files, or a single one ("" when not set).
         public static string FirmLibrary()
         {
             return (string)Settings()["firm_library"] ?? "";
