@@ -44,14 +44,14 @@ namespace VALMEVO.Core
         /// <summary>The catalog, categories in document order, items with their ids.</summary>
         public static JArray CatalogForAi(HardwareCatalog cat)
         {
-            return new JArray(cat.Categories.Select((CatalogCategory c) => new JObject
+            return new JArray(cat.Categories.Select(c => new JObject
             {
                 ["category"] = c.Name,
-                ["items"] = new JArray(c.Items.Select((CatalogItem it) => new JObject
+                ["items"] = new JArray(c.Items.Select(it => new JObject
                 {
                     ["item_id"] = it.Id,
                     ["item"] = it.Name,
-                    ["options"] = new JArray(it.Options.Select((CatalogOption o) => new JObject
+                    ["options"] = new JArray(it.Options.Select(o => new JObject
                     {
                         ["option_id"] = o.Id,
                         ["option"] = o.Name,

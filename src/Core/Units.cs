@@ -9,7 +9,7 @@ namespace VALMEVO.Core
         public static string FtIn(double inches)
         {
             if (inches == 0) return "?";   // zero means unreadable, never a measurement (a door is at least 6")
-            int total = (int)System.Math.Round((inches * 8), System.MidpointRounding.ToEven);
+            int total = (int)System.Math.Round(inches * 8, System.MidpointRounding.ToEven);
             int feet = total / 96, rem = total % 96;
             int i = rem / 8, f = rem % 8;
             string s = feet + "'-" + i;

@@ -26,7 +26,7 @@ public static class Doors
     }
 
     private static BuiltInParameter? Bip(string name)
-        => Enum.TryParse(name, out BuiltInParameter bip) ? (BuiltInParameter?)bip : null;
+        => Enum.TryParse(name, out BuiltInParameter bip) ? bip : null;
 
     // The first parameter with a value, element by element: built-in names first, then the
     // names looked up on that element.

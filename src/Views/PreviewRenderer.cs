@@ -127,7 +127,7 @@ namespace VALMEVO.Revit
             return PlanViews()
                 .Where(p => p.LevelKey == lvl && Contains(p.View, pt))
                 .OrderBy(p => ((p.Sheet.SheetNumber ?? "").ToUpperInvariant().StartsWith("A") ? 0 : 1))
-                .ThenBy(p => p.Sheet.SheetNumber, VALMEVO.Core.NaturalComparer.Instance)
+                .ThenBy(p => p.Sheet.SheetNumber, NaturalComparer.Instance)
                 .ToList();
         }
 
