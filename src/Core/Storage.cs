@@ -32,7 +32,7 @@ namespace VALMEVO.Core
         }
 
         // (picks, text) of one library entry, whatever its shape.
-        public static (Dictionary<string, string>, string) LibEntry(JObject library, string name)
+        public static (Dictionary<string, string> Picks, string Text) LibEntry(JObject library, string name)
         {
             var token = library[name];
             var entry = token as JObject;
@@ -174,7 +174,7 @@ namespace VALMEVO.Core
                 {
                     Name = name,
                     Number = string.IsNullOrEmpty(number) ? NextNumber(st.Sets) : number,
-                    Picks = entry.Item1, Text = entry.Item2, Operation = LibOperation(lib, name), Open = true
+                    Picks = entry.Picks, Text = entry.Text, Operation = LibOperation(lib, name), Open = true
                 };
                 st.Sets.Add(existing);
             }
@@ -230,7 +230,7 @@ namespace VALMEVO.Core
         // Each door family's size parameters, remembered as confirmed:
         // { family: { "width": ..., "height": ... } }. Names vary by family (W1/H1,
         // Width/Length, Cabinet Width...), so they are PICKED ONCE per family and saved.
-        public static Dictionary<string, (string, string)> SizeParams()
+        public static Dictionary<string, (string Width, string Height)> SizeParams()
         {
             var map = new Dictionary<string, (string, string)>();
             var section = Settings()["size_params"] as JObject;

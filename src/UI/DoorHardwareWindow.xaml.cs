@@ -1136,14 +1136,14 @@ namespace VALMEVO.UI
             if (d == null || (d.Width > 0 && d.Height > 0)) { size_fix.Visibility = Visibility.Collapsed; return; }
             var opts = Doors.LengthParams(d.Element);
             var stored = Storage.SizeParams();
-            (string, string) pick;
+            (string Width, string Height) pick;
             stored.TryGetValue(d.Family, out pick);
             size_fix_msg.Text = opts.Count > 0
                 ? "Size not found for family '" + d.Family + "'. Choose which of its parameters hold the door width and height:"
                 : "Family '" + d.Family + "' has no length parameters with values, so its size can't be read. Add Width/Height parameters to the family.";
             foreach (var pair in new[] {
-                    new { Box = size_width_box, Key = "width", Cur = pick.Item1 },
-                    new { Box = size_height_box, Key = "height", Cur = pick.Item2 } })
+                    new { Box = size_width_box, Key = "width", Cur = pick.Width },
+                    new { Box = size_height_box, Key = "height", Cur = pick.Height } })
             {
                 ComboBox box = pair.Box;
                 box.Items.Clear();
