@@ -177,13 +177,12 @@ namespace VALMEVO.Core
         /// message, or null.</summary>
         public static string Apply(HardwareCatalog cat, HardwareSet s, CatalogItem it, string optionId)
         {
+            var before = Catalog.PickedNames(cat, s.Picks);
             if (string.IsNullOrEmpty(optionId))
-            {
                 s.Picks.Remove(it.Id);
-                return null;
-            }
-            s.Picks[it.Id] = optionId;
-            var removed = Resolve(Catalog.PickedNames(cat, s.Picks), it.Name.Trim().ToLowerInvariant());
+            else
+                s.Picks[it.Id] = optionId;
+            var removed = Resolve(Catalog.PickedNames(cat, s.Picks), it.Name.Trim().ToLowerInvariant(), before);
             if (removed.Count == 0) return null;
             var names = new List<string>();
             foreach (var (_, o) in Catalog.AllItems(cat))
@@ -201,18 +200,20 @@ namespace VALMEVO.Core
         {
             var p = new Dictionary<string, string>(picks);
             p[item] = option;
-            return Resolve(p, item);
+            return Resolve(p, item, picks);
         }
 
-        /// <summary>After a pick has changed, removes every pick that conflicts with it and
-        /// then any pick left without what it requires. Mutates picks; returns what it
-        /// removed, each with the conflict text to show the user.</summary>
-        public static List<(string item, string reason)> Resolve(IDictionary<string, string> picks, string item)
+        /// <summary>After a pick has changed (or been cleared), removes every pick that conflicts
+        /// with it and then any pick left without what it requires; picks already short of a
+        /// requirement before the change stay. Mutates picks; returns what it removed, each with
+        /// the conflict text to show the user.</summary>
+        public static List<(string item, string reason)> Resolve(IDictionary<string, string> picks, string item,
+            IDictionary<string, string> before)
         {
             var removed = new List<(string item, string reason)>();
-            if (!picks.ContainsKey(item)) return removed;
+            if (!picks.ContainsKey(item) && !before.ContainsKey(item)) return removed;
             var exempt = new HashSet<string>(Requires
-                .Where(r => Picked(picks, r.item, r.opt) && !r.ok(picks)).Select(r => r.item));
+                .Where(r => Picked(before, r.item, r.opt) && !r.ok(before)).Select(r => r.item));
 
             // The other side of a pair is removed, not the item that was just picked.
             foreach (var e in Excludes)
@@ -222,7 +223,7 @@ namespace VALMEVO.Core
                 if (victim != null && picks.Remove(victim)) removed.Add((victim, e.text));
             }
 
-            bool changed = removed.Count > 0;
+            bool changed = true;
             while (changed) // removing one pick can make another option impossible
             {
                 changed = false;

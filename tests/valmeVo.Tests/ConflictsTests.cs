@@ -17,10 +17,11 @@ namespace VALMEVO.Tests
         [Fact]
         public void Resolve_RemovesTheOtherSideAndWhatLosesItsRequirementButNotWhatWasAlreadyMissingOne()
         {
-            var picks = P("push / pull", "push plate & pull", "exit device trim", "pull trim (dummy)",
-                "cylinder / core", "standard cylinder", "lock / latch function", "storeroom");
+            var before = P("exit device trim", "pull trim (dummy)", "cylinder / core", "standard cylinder",
+                "lock / latch function", "storeroom");
+            var picks = new Dictionary<string, string>(before) { ["push / pull"] = "push plate & pull" };
 
-            var removed = Conflicts.Resolve(picks, "push / pull");
+            var removed = Conflicts.Resolve(picks, "push / pull", before);
 
             Assert.Equal(new[] { "lock / latch function", "cylinder / core" }, removed.Select(r => r.item));
             Assert.Equal(new[] { "exit device trim", "push / pull" }, picks.Keys.OrderBy(k => k));

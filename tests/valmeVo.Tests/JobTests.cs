@@ -139,6 +139,14 @@ namespace VALMEVO.Tests
             Assert.Equal(new[] { "exit device", "hinges" }, names.Keys.OrderBy(k => k));
             Assert.Null(Conflicts.Apply(cat, s, exit, ""));
             Assert.False(s.Picks.ContainsKey(exit.Id));
+
+            // a change or a clearing that leaves another pick short of what it requires removes that pick too
+            s = Pick.Set(cat, "Lock / latch function", "Storeroom", "Cylinder / core", "Standard cylinder");
+            var (lockFn, passage) = Pick.Of(cat, "Lock / latch function", "Passage");
+            Assert.StartsWith("Removed Cylinder / core: ", Conflicts.Apply(cat, s, lockFn, passage));
+            s = Pick.Set(cat, "Exit device", "Rim", "Exit device trim", "Pull trim (dummy)");
+            Assert.StartsWith("Removed Exit device trim: ", Conflicts.Apply(cat, s, exit, ""));
+            Assert.Empty(s.Picks);
         }
 
         [Fact]
