@@ -107,7 +107,7 @@ namespace VALMEVO.Core
 
                 var have = AllItems(cat).Select(x => x.item)
                     .FirstOrDefault(x => SameName(x.Name, item));
-                if (have == null && after != null)
+                if (have == null)
                 {
                     var c = cat.Categories.FirstOrDefault(x => SameName(x.Name, category));
                     if (c == null) continue;

@@ -22,7 +22,8 @@ namespace VALMEVO.Tests
             Assert.Equal(new[] { "Electrified locking", "Access control", "Push / pull" }, cat.Categories[1].Items.Select(i => i.Name));
             Assert.Equal(new[] { "Card reader", "Card reader with keypad", "Keypad" }, cat.Categories[1].Items[1].Options.Select(o => o.Name));
             Assert.Equal("Electromagnetic lock (maglock)", cat.Categories[1].Items[0].Options.Single().Name);
-            Assert.Empty(cat.Categories[2].Items);                      // Coordinator and Closer only join where they are stocked
+            Assert.Equal(new[] { "Coordinator", "Closer" }, cat.Categories[2].Items.Select(i => i.Name));  // missing items go at the category's end
+            Assert.Equal("Concealed coordinator", cat.Categories[2].Items[0].Options.Single().Name);
 
             cat.Categories[1].Items[1].Options.RemoveAt(2);
             Catalog.Save(cat);
