@@ -77,6 +77,7 @@ namespace VALMEVO.UI
         private string hwParam;
         private int nestedSkipped;
         private string lastApplied = "";
+        private string saveFailed;   // why the last Save failed, or null
         private ProjectState state;
         private readonly PreviewRenderer renderer;
         private Door pvDoor;
@@ -295,8 +296,9 @@ namespace VALMEVO.UI
                 state.LastApplied = lastApplied;
                 state.ProjectNotes = notes.Text ?? "";
                 Storage.SaveState(doc.Title, state);
+                if (saveFailed != null) { saveFailed = null; UpdateStatus(); }
             }
-            catch { }
+            catch (Exception ex) { saveFailed = "Changes not saved: " + ex.Message; UpdateStatus(); }
         }
 
         private HardwareSet FindSet(string name)
@@ -338,7 +340,7 @@ namespace VALMEVO.UI
                 if (bad > 0) warn.Add(bad + " doors can't be written to '" + hwParam + "'.");
             }
             if (nestedSkipped > 0) warn.Add("Ignored " + nestedSkipped + " nested family parts.");
-            status.Text = msg ?? (warn.Count > 0 ? string.Join("  ", warn) : "All changes saved");
+            status.Text = saveFailed ?? msg ?? (warn.Count > 0 ? string.Join("  ", warn) : "All changes saved");
 
             var right = new List<string>();
             if (!string.IsNullOrEmpty(lastApplied)) right.Add("Last applied " + lastApplied);
