@@ -263,6 +263,12 @@ namespace VALMEVO.Visualizer
                 QueueProfile();              // recapture the silhouette at rest
                 e.Handled = true;
             };
+            stage.LostMouseCapture += (s, e) =>   // a drag cut short, e.g. the window lost focus first
+            {
+                if (dragFrom == null) return;
+                dragFrom = null;
+                QueueProfile();
+            };
             stage.MouseMove += OnStageMove;
             stage.MouseLeave += (s, e) => tag.Visibility = Visibility.Collapsed;
             stage.MouseWheel += (s, e) =>
